@@ -1,5 +1,13 @@
 namespace QuasaZo.Shared.SystemInspection;
 
+public enum InstallationSupportLevel
+{
+    Supported,
+    Conditional,
+    NotRecommended,
+    Blocked,
+}
+
 public sealed record InstallationFeatureRecommendation(
     string Feature,
     InstallationSupportLevel Level,
