@@ -43,7 +43,7 @@ internal static class Program
   /// http(s) URL giving its host. Only IP addresses are kept, first occurrence first.
   /// </summary>
   internal static IReadOnlyList<string> ParseCollectorAddresses(string text)
-    => (text ?? string.Empty)
+    => text
       .Split(new[] { ',', ';', ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
       .Select(item => Uri.TryCreate(item, UriKind.Absolute, out var uri) &&
                       (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps) ? uri.Host : item)

@@ -27,7 +27,7 @@ public sealed class DestinationTrafficWindow(TimeSpan window, long thresholdByte
         var key = (sample.ProcessGroupId, sample.DestinationAddress);
         if (!_samples.TryGetValue(key, out var samples))
         {
-            while (_samples.Count >= Math.Max(1, capacity))
+            while (_samples.Count >= capacity)
                 _samples.Remove(_samples.MinBy(x => x.Value.Max(item => item.ObservedAt)).Key);
             _samples[key] = samples = new Queue<DestinationTrafficSample>();
         }
