@@ -85,6 +85,7 @@ internal sealed class CollectorSetupOptionsForm : Form
     UpdateAgentControls();
     _collectorRole.SelectedIndexChanged += (_, _) => UpdateRoleControls();
     UpdateRoleControls();
+    _collectorPriority.Value = Math.Clamp(collectorPriority, 1, 999);
 
     var install = new Button { Left = 426, Top = 402, Width = 90, Text = "설치" };
     var cancel = new Button { Left = 524, Top = 402, Width = 90, Text = "취소", DialogResult = DialogResult.Cancel };
@@ -188,7 +189,6 @@ internal sealed class CollectorSetupOptionsForm : Form
     {
       _agentDirectory.Enabled = _includeAgent.Checked;
       agentBrowse.Enabled = _includeAgent.Checked;
-      _collectorAddress.Enabled = _includeAgent.Checked;
     }
 
     void UpdateRoleControls()

@@ -54,6 +54,19 @@ public sealed class CollectorSetupOptionsFormTests
     using var imported = Program.CreateSetupForm();
     Invoke(imported, "ApplyPackageDefaults", Package("standby", 1500, "http://10.9.9.9:5000"));
     Assert.Equal(("standby", 999), (imported.CollectorRole, imported.CollectorPriority));
+
+    // A standby needs the main's address typed in, with or without the portable agent.
+    using var withoutAgent = Program.CreateSetupForm();
+    Field<CheckBox>(withoutAgent, "_includeAgent").Checked = false;
+    Invoke(withoutAgent, "ApplyPackageDefaults", Package("standby", 100, "http://10.9.9.9:5000"));
+    Assert.True(Field<ComboBox>(withoutAgent, "_collectorAddress").Enabled);
+  }
+
+  [Fact]
+  public void CallersRoleAndPriorityAreKept()
+  {
+    using var form = new CollectorSetupOptionsForm(@"C:\QuasaZo\Collector", @"C:\QuasaZo\Agent", true, string.Empty, string.Empty, "standby", 50);
+    Assert.Equal(("standby", 50), (form.CollectorRole, form.CollectorPriority));
   }
 
   private static string Package(string role, int priority, params string[] seatUrls)
