@@ -37,6 +37,10 @@ internal static class Program
             Console.Error.WriteLine(ex.Message);
             return 1;
         }
+        catch (OperationCanceledException)
+        {
+            return 0;
+        }
         finally
         {
             AgentDiagnosticLog.Flush();

@@ -328,7 +328,7 @@ public static class ProcessTreeSnapshot
             do
             {
                 result[(int)entry.ProcessId] = new ProcessTreeEntry((int)entry.ProcessId, (int)entry.ParentProcessId, Path.GetFileNameWithoutExtension(entry.ExecutableFile));
-            } while (result.Count < Math.Max(maxProcesses * 8, 512) && Process32Next(snapshot, ref entry));
+            } while (Process32Next(snapshot, ref entry));
             return result;
         }
         finally { CloseHandle(snapshot); }

@@ -37,7 +37,7 @@ internal static class AgentEnrollmentClient
                 AgentDiagnosticLog.Write($"LAN auto-enrollment completed. Collector={endpoint.Host}, Seat={options.SeatId}");
                 return options with { AgentApiKey = payload.AgentApiKey };
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
             {
                 lastError = ex;
                 AgentDiagnosticLog.Write($"LAN auto-enrollment failed. Collector={collector}, Error={ex.Message}");
