@@ -45,12 +45,11 @@ public static class LocalDataLayout
 
     public static void MigrateAgentLegacyData(string machineName)
     {
-        var commonData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
         MigrateDirectory(
-            Path.Combine(commonData, "QuasaZo", "SeatAgent", machineName),
+            Path.Combine(CommonData, "QuasaZo", "SeatAgent", machineName),
             Path.Combine(State, machineName));
         MigrateDirectory(
-            Path.Combine(commonData, "QuasaZo", "Agent"),
+            Path.Combine(CommonData, "QuasaZo", "Agent"),
             Path.Combine(State, machineName, "monitoring"));
     }
 
