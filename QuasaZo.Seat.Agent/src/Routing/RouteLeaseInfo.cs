@@ -7,8 +7,8 @@ namespace QuasaZo.Seat.Agent.Routing;
 /// </summary>
 public sealed record RouteLeaseInfo(
     string DestinationAddress,
-        string TrafficClass,
-        string ProfileId,
+    string TrafficClass,
+    string ProfileId,
     string GatewayAddress,
     int InterfaceIndex,
     string OwnerSessionId,
